@@ -39,7 +39,7 @@ var warehouseFloor = Node(new Vector3(20, 0, 0), warehouse, null);
 // ---------------- the citizens ----------------
 var vera = new Human { name = "Vera Lind", home = veraHome, job = new Occupation { employer = new Company { address = office } } };
 var ada = new Human { name = "Ada Kray", home = adaHome, job = new Occupation { employer = new Company { address = diner } } };
-var otto = new Human { name = "Otto Brandt", home = adaHome };
+var otto = new Human { name = "Otto Brandt" };
 var killer = new Human { name = "Rex Moll" };
 otto.lastSightings[ada] = new Human.Sighting { node = new Vector3(5.2f, 0, 0), dest = new Vector3(10, 0, 1), time = 18.5f, mov = true };
 
