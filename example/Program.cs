@@ -2,7 +2,6 @@
 // the plug-in as the loader does, builds a small city, opens a side job and a
 // murder case, plays the game around them and prints each case's board.
 using System;
-using System.Linq;
 using UnityEngine;
 using static Objective;
 

@@ -1,6 +1,6 @@
 // Stand-in for the detective game: its cases, objectives, city, evidence,
 // citizens and controllers, with the members that the plug-in reaches. The
-// three methods that the plug-in patches are kept from being inlined.
+// methods that the plug-in patches are kept from being inlined.
 using System.Runtime.CompilerServices;
 using Il2CppSystem.Collections.Generic;
 using UnityEngine;
