@@ -110,7 +110,7 @@ namespace SoDPinObjectiveLeads
 
         static void LogSig(Case c, string sig, string msg)
         {
-            string cn = c.name != null ? (string)c.name : "?";
+            string cn = c.name != null ? c.name : "?";
             string prev; if (LastSig.TryGetValue(cn, out prev) && prev == sig) return;
             LastSig[cn] = sig;
             Plugin.L.LogInfo($"[PIN] {msg}");
