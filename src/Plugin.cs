@@ -172,7 +172,7 @@ namespace SoDPinObjectiveLeads
                     bool phone = IsPhoneTrigger(trg);
                     if (phone) phones++;
                     if (Plugin.PinAddresses.Value && PinNamedLocation(panel, c, loc, "obj")) pinned++;
-                    if (Plugin.PinPhones.Value & phone && PinPhonesAt(panel, c, loc, trg)) pinned++;
+                    if (Plugin.PinPhones.Value && phone && PinPhonesAt(panel, c, loc, trg)) pinned++;
                 }
             }
 
